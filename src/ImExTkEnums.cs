@@ -1,0 +1,44 @@
+namespace ImExTkDotNet
+{
+	public enum Result
+	{
+		NO_ERROR = 0,
+		ERR_INVALID_ARGS,
+		ERR_UNKNOWN_OBJECT,
+		ERR_MEM_ALLOC,
+		ERR_OPEN_GL_LIMITS_EXCEEDED,
+		ERR_BUFFER_TOO_SHORT,
+		ERR_UNKNOWN,
+		ERR_CAMERA_VERSION,
+		ERR_OUT_OF_BOUNDS_ARGS
+	}
+
+	public enum StreamImageFormat
+	{
+		IMEXTK_BGRA,
+		IMEXTK_I420,
+
+	}
+
+	public enum StreamOptimizedType
+	{
+		OPTIMIZED_QUALITY,
+		OPTIMIZED_PERFORMANCE,
+		OPTIMIZED_AUTOMATIC,
+
+	}
+
+	public enum ViewType
+	{
+		IMMERSIVE,
+		MERCATOR,
+		OPTIMIZED270
+	}
+
+	public enum PtzLimitMode
+	{
+		LIMIT_NONE,
+		LIMIT_VIEW_EDGE,
+		LIMIT_VIEW_CENTER
+	}
+}
