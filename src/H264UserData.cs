@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace ImExTkDotNet
 {
-	class H264UserData
+	public class H264UserData
 	{
 		[DllImport("ImExTk.dll", EntryPoint = "dranetia_imextk_extract_metadata_from_H264")]
 		static extern Result extract_metadata_from_H264(

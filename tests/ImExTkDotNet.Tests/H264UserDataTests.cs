@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using Xunit;
+
+namespace ImExTkDotNet.Tests
+{
+	public class H264UserDataTests
+	{
+		// An SEI NAL unit with a start code, one user_data_unregistered message a text, and its trailing bits.
+		static byte[] Sei(params string[] texts)
+		{
+			var nal = new List<byte> { 0, 0, 0, 1, 6 };
+			foreach (var text in texts) {
+				nal.Add(5);
+				int size = 16 + Encoding.UTF8.GetByteCount(text);
+				for (; size >= 255; size -= 255) {
+					nal.Add(255);
+				}
+				nal.Add((byte)size);
+				nal.AddRange(Enumerable.Range(1, 16).Select(i => (byte)i));
+				nal.AddRange(Encoding.UTF8.GetBytes(text));
+			}
+			nal.Add(0x80);
+			return nal.ToArray();
+		}
+
+		static Result Extract(byte[] nal, out string layout, out string osd)
+		{
+			IntPtr unit = Marshal.AllocHGlobal(nal.Length);
+			Marshal.Copy(nal, 0, unit, nal.Length);
+			var result = H264UserData.extract_metadata_from_H264(unit, nal.Length, out layout, out osd);
+			Marshal.FreeHGlobal(unit);
+			return result;
+		}
+
+		[Fact]
+		public void ExtractsLongLayoutAndOsdData()
+		{
+			var layout = "pan=0 tilt=0 width=360 height=180 corridor=0 " + new string('x', 300);
+			Assert.Equal(Result.NO_ERROR, Extract(Sei(layout, "Lobby 12:00"), out string layoutData, out string osdData));
+			Assert.Equal(layout, layoutData);
+			Assert.Equal("Lobby 12:00", osdData);
+		}
+
+		[Fact]
+		public void GivesNoDataOutsideSeiAndEmptyStringsOnFailure()
+		{
+			Assert.Equal(Result.NO_ERROR, Extract(new byte[] { 0, 0, 1, 0x65, 1, 2 }, out string layoutData, out string osdData));
+			Assert.Equal(("", ""), (layoutData, osdData));
+			var truncated = Sei("width=90").SkipLast(3).ToArray();
+			Assert.Equal(Result.ERR_INVALID_ARGS, Extract(truncated, out layoutData, out osdData));
+			Assert.Equal(("", ""), (layoutData, osdData));
+		}
+	}
+}
