@@ -1,7 +1,5 @@
-/* Plain stand-in for ImExTk.dll, the maker's native toolkit that reads a 360° camera's layout and
- * renders dewarped views of its video with OpenGL. Not the real toolkit: it exports only the
- * dranetia_imextk_* entry points that src/ declares, keeps its objects in small fixed tables,
- * and computes every answer from its input, drawing views on the CPU (see README.md). */
+/* Plain stand-in for ImExTk.dll, the maker's native 360° video toolkit, a renderer (see README.md).
+ * Only the dranetia_imextk_* entry points that src/ declares; it draws views on the CPU. */
 #include <math.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -40,7 +38,7 @@ static struct {
 static struct {
 	int used, c, type, width, height, mode, auto_zoom_in, auto_zoom_out, auto_pan_tilt;
 	float pan, tilt, zoom, camera_tilt;
-	unsigned char red, green, blue, *overlay;
+	unsigned char letterboxing[3], *overlay; /* letterboxing as B, G, R */
 } views[MAX_OBJECTS];
 
 static char last_error[256];
@@ -153,46 +151,28 @@ int dranetia_imextk_extract_metadata_from_H264(const unsigned char *nal, int nal
 	if (start >= nal_length || (nal[start] & 0x1f) != 6)
 		return NO_ERROR;
 
-	/* the SEI's payload, emulation prevention bytes taken out */
-	unsigned char *rbsp = malloc(nal_length);
-	int n = 0, zeros = 0, i = 0, found = 0, lengths[2] = { 0, 0 }, result = NO_ERROR;
-	if (!rbsp)
-		return FAIL(ERR_MEM_ALLOC, "no memory for the SEI");
-	for (int k = start + 1; k < nal_length; k++) {
-		if (zeros >= 2 && nal[k] == 3) {
-			zeros = 0;
-			continue;
-		}
-		zeros = nal[k] ? 0 : zeros + 1;
-		rbsp[n++] = nal[k];
-	}
-
 	/* the first user_data_unregistered message is the layout data, the second the OSD data */
 	const unsigned char *data[2] = { NULL, NULL };
-	while (result == NO_ERROR && i < n && !(i == n - 1 && rbsp[i] == 0x80)) {
-		int type = sei_value(rbsp, n, &i), size = sei_value(rbsp, n, &i);
-		if (type < 0 || size < 0 || size > n - i || (type == 5 && size < 16)) {
-			result = FAIL(ERR_INVALID_ARGS, "an SEI message runs past the end of the NAL unit");
-		} else if (type == 5 && found < 2) {
-			data[found] = rbsp + i + 16;
+	int i = start + 1, found = 0, lengths[2] = { 0, 0 };
+	while (i < nal_length && !(i == nal_length - 1 && nal[i] == 0x80)) {
+		int type = sei_value(nal, nal_length, &i), size = sei_value(nal, nal_length, &i);
+		if (type < 0 || size < 0 || size > nal_length - i || (type == 5 && size < 16))
+			return FAIL(ERR_INVALID_ARGS, "an SEI message runs past the end of the NAL unit");
+		if (type == 5 && found < 2) {
+			data[found] = nal + i + 16;
 			lengths[found++] = size - 16;
 		}
 		i += size;
 	}
-	if (result == NO_ERROR) {
-		*layout_length = lengths[0];
-		*osd_length = lengths[1];
-		if (lengths[0] > layout_buffer_length || lengths[1] > osd_buffer_length) {
-			result = FAIL(ERR_BUFFER_TOO_SHORT, "a metadata buffer is too short for its data");
-		} else if ((lengths[0] && !layout_buffer) || (lengths[1] && !osd_buffer)) {
-			result = FAIL(ERR_INVALID_ARGS, "null metadata buffer");
-		} else {
-			memcpy(layout_buffer, data[0], lengths[0]);
-			memcpy(osd_buffer, data[1], lengths[1]);
-		}
-	}
-	free(rbsp);
-	return result;
+	*layout_length = lengths[0];
+	*osd_length = lengths[1];
+	if (lengths[0] > layout_buffer_length || lengths[1] > osd_buffer_length)
+		return FAIL(ERR_BUFFER_TOO_SHORT, "a metadata buffer is too short for its data");
+	if ((lengths[0] && !layout_buffer) || (lengths[1] && !osd_buffer))
+		return FAIL(ERR_INVALID_ARGS, "null metadata buffer");
+	memcpy(layout_buffer, data[0], lengths[0]);
+	memcpy(osd_buffer, data[1], lengths[1]);
+	return NO_ERROR;
 }
 
 /* a layout description: key=value words, angles in degrees; a missing key takes the full sphere */
@@ -317,4 +297,251 @@ int dranetia_imextk_gl_release_frame_buffer(int s, unsigned char *buffer, int do
 		}
 	}
 	return FAIL(ERR_INVALID_ARGS, "not a frame buffer that this stream handed out");
+}
+
+/* a view's horizontal and vertical fields of view */
+static float hfov(int v)
+{
+	static const float degrees[] = { 90, 360, 270 };
+	return degrees[views[v].type] * DEG / views[v].zoom;
+}
+
+static float vfov(int v)
+{
+	return views[v].width ? hfov(v) * views[v].height / views[v].width : 0;
+}
+
+/* an angle taken the short way round, in [-pi, pi) */
+static float wrap(float a)
+{
+	return a - 2 * (float)M_PI * floorf(a / (2 * (float)M_PI) + 0.5f);
+}
+
+int dranetia_imextk_gl_create_view_generator(int c, int type, int *v)
+{
+	int i;
+	FIND(contexts, c);
+	NOT_NULL(v);
+	if (type < 0 || type > 2)
+		return FAIL(ERR_INVALID_ARGS, "view type out of range");
+	NEW(views, i);
+	memset(&views[i], 0, sizeof views[i]);
+	views[i].used = 1;
+	views[i].c = c;
+	views[i].type = type;
+	views[i].zoom = 1;
+	*v = i;
+	return NO_ERROR;
+}
+
+int dranetia_imextk_gl_delete_view_generator(int v)
+{
+	FIND(views, v);
+	free(views[v].overlay);
+	memset(&views[v], 0, sizeof views[v]);
+	return NO_ERROR;
+}
+
+int dranetia_imextk_view_to_spherical(int v, int x, int y, float *pan, float *tilt)
+{
+	FIND(views, v);
+	NOT_NULL(pan && tilt);
+	if (x < 0 || y < 0 || x >= views[v].width || y >= views[v].height)
+		return FAIL(ERR_OUT_OF_BOUNDS_ARGS, "pixel outside the view");
+	*pan = views[v].pan + ((x + 0.5f) / views[v].width - 0.5f) * hfov(v);
+	*tilt = views[v].tilt - ((y + 0.5f) / views[v].height - 0.5f) * vfov(v);
+	return NO_ERROR;
+}
+
+int dranetia_imextk_spherical_to_view(int v, float pan, float tilt, int *x, int *y)
+{
+	FIND(views, v);
+	NOT_NULL(x && y);
+	float fx = (wrap(pan - views[v].pan) / hfov(v) + 0.5f) * views[v].width;
+	float fy = (0.5f - (tilt - views[v].tilt) / vfov(v)) * views[v].height;
+	if (!(fx >= 0 && fy >= 0 && fx < views[v].width && fy < views[v].height))
+		return FAIL(ERR_OUT_OF_BOUNDS_ARGS, "direction outside the view");
+	*x = (int)fx;
+	*y = (int)fy;
+	return NO_ERROR;
+}
+
+/* under a PTZ limit, the view's centre or its whole view stays within the context's data bounds */
+int dranetia_imextk_set_view_angle(int v, float pan, float tilt)
+{
+	FIND(views, v);
+	int s = first_stream(views[v].c), edge = views[v].mode == LIMIT_VIEW_EDGE;
+	layout b = s < 0 ? (layout){ 0, 0, 2 * M_PI, M_PI, 0 } : streams[s].bounds;
+	float pan_room = b.width >= 2 * M_PI ? M_PI : fmaxf(b.width - edge * hfov(v), 0) / 2;
+	float tilt_room = fmaxf(b.height - edge * vfov(v), 0) / 2;
+	float dpan = wrap(pan - b.pan), dtilt = tilt - b.tilt;
+	if (views[v].mode != LIMIT_NONE && (fabsf(dpan) > pan_room || fabsf(dtilt) > tilt_room)) {
+		if (!views[v].auto_pan_tilt)
+			return FAIL(ERR_OUT_OF_BOUNDS_ARGS, "view angle past the data bounds");
+		pan = b.pan + fmaxf(-pan_room, fminf(dpan, pan_room));
+		tilt = b.tilt + fmaxf(-tilt_room, fminf(dtilt, tilt_room));
+	}
+	views[v].pan = pan;
+	views[v].tilt = tilt;
+	return NO_ERROR;
+}
+
+int dranetia_imextk_get_view_angle(int v, float *pan, float *tilt)
+{
+	FIND(views, v);
+	NOT_NULL(pan && tilt);
+	*pan = views[v].pan;
+	*tilt = views[v].tilt;
+	return NO_ERROR;
+}
+
+int dranetia_imextk_set_ptz_limit_options(int v, int mode, int auto_zoom_in, int auto_zoom_out, int auto_pan_tilt)
+{
+	FIND(views, v);
+	if (mode < LIMIT_NONE || mode > LIMIT_VIEW_CENTER)
+		return FAIL(ERR_INVALID_ARGS, "PTZ limit mode out of range");
+	views[v].mode = mode;
+	views[v].auto_zoom_in = auto_zoom_in;
+	views[v].auto_zoom_out = auto_zoom_out;
+	views[v].auto_pan_tilt = auto_pan_tilt;
+	return NO_ERROR;
+}
+
+int dranetia_imextk_get_ptz_limit_options(int v, int *mode, int *auto_zoom_in, int *auto_zoom_out, int *auto_pan_tilt)
+{
+	FIND(views, v);
+	NOT_NULL(mode && auto_zoom_in && auto_zoom_out && auto_pan_tilt);
+	*mode = views[v].mode;
+	*auto_zoom_in = views[v].auto_zoom_in;
+	*auto_zoom_out = views[v].auto_zoom_out;
+	*auto_pan_tilt = views[v].auto_pan_tilt;
+	return NO_ERROR;
+}
+
+int dranetia_imextk_set_zoom(int v, float zoom)
+{
+	FIND(views, v);
+	if (!(zoom > 0))
+		return FAIL(ERR_INVALID_ARGS, "zoom of 0 or less");
+	views[v].zoom = zoom;
+	return NO_ERROR;
+}
+
+int dranetia_imextk_get_zoom(int v, float *zoom)
+{
+	FIND(views, v);
+	NOT_NULL(zoom);
+	*zoom = views[v].zoom;
+	return NO_ERROR;
+}
+
+/* a resize clears the overlay */
+int dranetia_imextk_gl_resize_view(int v, int width, int height)
+{
+	FIND(views, v);
+	if (width <= 0 || height <= 0 || width > MAX_SIZE || height > MAX_SIZE)
+		return FAIL(ERR_INVALID_ARGS, "view size out of range");
+	unsigned char *overlay = calloc((size_t)width * height, 4);
+	if (!overlay)
+		return FAIL(ERR_MEM_ALLOC, "no memory for the overlay");
+	free(views[v].overlay);
+	views[v].overlay = overlay;
+	views[v].width = width;
+	views[v].height = height;
+	return NO_ERROR;
+}
+
+int dranetia_imextk_get_view_size(int v, int *width, int *height)
+{
+	FIND(views, v);
+	NOT_NULL(width && height);
+	*width = views[v].width;
+	*height = views[v].height;
+	return NO_ERROR;
+}
+
+int dranetia_imextk_set_camera_tilt(int v, float tilt)
+{
+	FIND(views, v);
+	views[v].camera_tilt = tilt;
+	return NO_ERROR;
+}
+
+int dranetia_imextk_set_letterboxing_color(int v, unsigned char red, unsigned char green, unsigned char blue)
+{
+	FIND(views, v);
+	views[v].letterboxing[0] = blue;
+	views[v].letterboxing[1] = green;
+	views[v].letterboxing[2] = red;
+	return NO_ERROR;
+}
+
+int dranetia_imextk_get_letterboxing_color(int v, unsigned char *red, unsigned char *green, unsigned char *blue)
+{
+	FIND(views, v);
+	NOT_NULL(red && green && blue);
+	*blue = views[v].letterboxing[0];
+	*green = views[v].letterboxing[1];
+	*red = views[v].letterboxing[2];
+	return NO_ERROR;
+}
+
+int dranetia_imextk_gl_add_bitmap_to_overlay(int v, unsigned x, unsigned y, unsigned width, unsigned height,
+	const unsigned char *bgra)
+{
+	FIND(views, v);
+	NOT_NULL(bgra);
+	if ((uint64_t)x + width > (uint64_t)views[v].width || (uint64_t)y + height > (uint64_t)views[v].height)
+		return FAIL(ERR_OUT_OF_BOUNDS_ARGS, "bitmap past the view's size");
+	for (unsigned row = 0; row < height; row++)
+		memcpy(views[v].overlay + ((size_t)(y + row) * views[v].width + x) * 4, bgra + (size_t)row * width * 4, (size_t)width * 4);
+	return NO_ERROR;
+}
+
+/* the current frame's pixel that a direction looks at, the frame spread over the stream's data bounds */
+static int sample(int s, float pan, float tilt, unsigned char *bgr)
+{
+	if (s < 0 || streams[s].current < 0)
+		return 0;
+	layout b = streams[s].bounds;
+	float column = (wrap(pan - b.pan + b.width / 2 - (float)M_PI) + (float)M_PI) / b.width * streams[s].width;
+	float row = (b.tilt + b.height / 2 - tilt) / b.height * streams[s].height;
+	if (!(column < streams[s].width && row >= 0 && row < streams[s].height))
+		return 0;
+	const unsigned char *frame = streams[s].buffers[streams[s].current];
+	size_t i = (size_t)row * streams[s].width + (size_t)column;
+	if (streams[s].format == IMEXTK_I420)
+		memset(bgr, frame[i], 3);
+	else
+		memcpy(bgr, frame + i * 4, 3);
+	return 1;
+}
+
+int dranetia_imextk_gl_render_to_buffer(int v, unsigned char *buffer, int row_stride)
+{
+	FIND(views, v);
+	if (!buffer || row_stride < views[v].width * 4)
+		return FAIL(ERR_INVALID_ARGS, "null buffer or row stride under width x 4");
+	int s = first_stream(views[v].c);
+	for (int y = 0; y < views[v].height; y++) {
+		for (int x = 0; x < views[v].width; x++) {
+			unsigned char *out = buffer + (size_t)y * row_stride + x * 4;
+			unsigned char *overlay = views[v].overlay + ((size_t)y * views[v].width + x) * 4;
+			float pan, tilt;
+			dranetia_imextk_view_to_spherical(v, x, y, &pan, &tilt);
+			if (!sample(s, pan, tilt - views[v].camera_tilt, out))
+				memcpy(out, views[v].letterboxing, 3);
+			if (overlay[3])
+				memcpy(out, overlay, 3);
+			out[3] = 255;
+		}
+	}
+	return NO_ERROR;
+}
+
+/* there is no window surface here */
+int dranetia_imextk_gl_render_direct(int v)
+{
+	FIND(views, v);
+	return NO_ERROR;
 }

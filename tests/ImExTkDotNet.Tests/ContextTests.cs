@@ -22,10 +22,9 @@ namespace ImExTkDotNet.Tests
 		[Fact]
 		public void ReadsDataBoundsAndCorridorModeOfItsStream()
 		{
-			Context.gl_create_context(out int c, StreamOptimizedType.OPTIMIZED_QUALITY, StreamImageFormat.IMEXTK_BGRA);
+			int c = VideoStreamTests.NewContext();
 			Assert.Equal(Result.ERR_UNKNOWN_OBJECT, Context.get_data_bounds(c, out float pan, out float tilt, out float width, out float height));
-			var stream = new VideoStream(c, new List<VideoStream.CUBEFACE> { VideoStream.CUBEFACE.kMosaic },
-				new List<string> { "pan=90 tilt=-10 width=180 height=90 corridor=1" }, new List<int> { 8 }, new List<int> { 4 }, 1);
+			var stream = VideoStreamTests.Create(c, new[] { VideoStream.CUBEFACE.kMosaic }, "pan=90 tilt=-10 width=180 height=90 corridor=1");
 			Assert.Equal(Result.NO_ERROR, Context.get_data_bounds(c, out pan, out tilt, out width, out height));
 			Assert.Equal(new[] { Math.PI / 2, -Math.PI / 18, Math.PI, Math.PI / 2 }, new double[] { pan, tilt, width, height }, new Near());
 			Assert.Equal(Result.NO_ERROR, Context.get_corridor_mode(c, out bool corridor));

@@ -7,17 +7,24 @@ namespace ImExTkDotNet.Tests
 {
 	public class VideoStreamTests
 	{
-		static VideoStream Create(int c, List<VideoStream.CUBEFACE> faces, params string[] layouts)
+		internal static int NewContext(StreamImageFormat format = StreamImageFormat.IMEXTK_BGRA)
 		{
-			var sizes = new List<int>(faces.ConvertAll(f => 4));
-			return new VideoStream(c, faces, new List<string>(layouts), sizes, sizes, 1);
+			Assert.Equal(Result.NO_ERROR, Context.gl_create_context(out int c, StreamOptimizedType.OPTIMIZED_AUTOMATIC, format));
+			return c;
+		}
+
+		// Faces of 4 x 4 pixels and one frame buffer each.
+		internal static VideoStream Create(int c, VideoStream.CUBEFACE[] faces, params string[] layouts)
+		{
+			var sizes = new List<int>(Array.ConvertAll(faces, f => 4));
+			return new VideoStream(c, new List<VideoStream.CUBEFACE>(faces), new List<string>(layouts), sizes, sizes, 1);
 		}
 
 		[Fact]
 		public void CreatesCubeFacesUpdatesOneAndDeletesThem()
 		{
-			Context.gl_create_context(out int c, StreamOptimizedType.OPTIMIZED_AUTOMATIC, StreamImageFormat.IMEXTK_BGRA);
-			var stream = Create(c, new List<VideoStream.CUBEFACE> { kFront, kBack }, "width=90 height=90", "pan=180 width=90 height=90");
+			int c = NewContext();
+			var stream = Create(c, new[] { kFront, kBack }, "width=90 height=90", "pan=180 width=90 height=90");
 			stream.gl_updateStreamLayout(kFront, "width=180", 8, 4);
 			Context.get_data_bounds(c, out float pan, out float tilt, out float width, out float height);
 			Assert.Equal(new[] { 0, 0, Math.PI, Math.PI }, new double[] { pan, tilt, width, height }, new Near());
@@ -29,8 +36,8 @@ namespace ImExTkDotNet.Tests
 		[Fact]
 		public void FeedsFramesThroughItsFrameBuffers()
 		{
-			Context.gl_create_context(out int c, StreamOptimizedType.OPTIMIZED_AUTOMATIC, StreamImageFormat.IMEXTK_I420);
-			var stream = Create(c, new List<VideoStream.CUBEFACE> { kMosaic }, "width=360");
+			int c = NewContext(StreamImageFormat.IMEXTK_I420);
+			var stream = Create(c, new[] { kMosaic }, "width=360");
 			stream.gl_getFrameBuffer(kMosaic, out IntPtr y, out IntPtr u, out IntPtr v);
 			Assert.Equal((16L, 4L), ((long)u - (long)y, (long)v - (long)u));
 			Assert.Throws<Exception>(() => stream.gl_getFrameBuffer(kMosaic, out _, out _, out _));
@@ -48,10 +55,10 @@ namespace ImExTkDotNet.Tests
 		[Fact]
 		public void ChecksItsArguments()
 		{
-			var faces = new List<VideoStream.CUBEFACE> { kFront };
+			var faces = new[] { kFront };
 			Assert.Throws<ArgumentException>(() => Create(Context.kInvalidId, faces, "width=90"));
 			Assert.Throws<ArgumentException>(() => Create(0, faces, "width=90", "width=90"));
-			Context.gl_create_context(out int c, StreamOptimizedType.OPTIMIZED_AUTOMATIC, StreamImageFormat.IMEXTK_BGRA);
+			int c = NewContext();
 			var e = Assert.Throws<Exception>(() => Create(c, faces, ""));
 			Assert.Contains("kFront: ERR_INVALID_ARGS\ndranetia_imextk_gl_create_video_stream: empty layout", e.Message);
 			var stream = Create(c, faces, "width=90");
