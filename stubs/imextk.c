@@ -60,9 +60,8 @@ int dranetia_imextk_get_last_error_details(int c, char *buffer, int buffer_lengt
 int dranetia_imextk_gl_create_context(int *c, int type, int format)
 {
 	int i;
-	NOT_NULL(c);
 	if (type < 0 || type > 2 || format < IMEXTK_BGRA || format > IMEXTK_I420)
-		return FAIL(ERR_INVALID_ARGS, "stream type or image format out of range");
+		return FAIL(ERR_INVALID_ARGS, "type or format out of range");
 	NEW(contexts, i);
 	contexts[i].used = 1;
 	contexts[i].type = type;
@@ -81,7 +80,6 @@ int dranetia_imextk_gl_delete_context(int c)
 int dranetia_imextk_get_stream_optimized_type(int c, int *type)
 {
 	FIND(contexts, c);
-	NOT_NULL(type);
 	*type = contexts[c].type;
 	return NO_ERROR;
 }
@@ -95,13 +93,13 @@ static int first_stream(int c)
 	return -1;
 }
 
+#define FIRST_STREAM(c, s) int s = first_stream(c); \
+	if (s < 0) return FAIL(ERR_UNKNOWN_OBJECT, "no video stream")
+
 int dranetia_imextk_get_data_bounds(int c, float *pan, float *tilt, float *width, float *height)
 {
 	FIND(contexts, c);
-	NOT_NULL(pan && tilt && width && height);
-	int s = first_stream(c);
-	if (s < 0)
-		return FAIL(ERR_UNKNOWN_OBJECT, "the context has no video stream");
+	FIRST_STREAM(c, s);
 	*pan = streams[s].bounds.pan;
 	*tilt = streams[s].bounds.tilt;
 	*width = streams[s].bounds.width;
@@ -112,10 +110,7 @@ int dranetia_imextk_get_data_bounds(int c, float *pan, float *tilt, float *width
 int dranetia_imextk_get_corridor_mode(int c, int *corridor)
 {
 	FIND(contexts, c);
-	NOT_NULL(corridor);
-	int s = first_stream(c);
-	if (s < 0)
-		return FAIL(ERR_UNKNOWN_OBJECT, "the context has no video stream");
+	FIRST_STREAM(c, s);
 	*corridor = streams[s].bounds.corridor;
 	return NO_ERROR;
 }
@@ -123,7 +118,6 @@ int dranetia_imextk_get_corridor_mode(int c, int *corridor)
 int dranetia_imextk_map_spherical_coordinates(float pan, float tilt, float origin_pan, float origin_tilt,
 	float *global_pan, float *global_tilt)
 {
-	NOT_NULL(global_pan && global_tilt);
 	float x = cosf(tilt) * sinf(pan), y = sinf(tilt), z = cosf(tilt) * cosf(pan);
 	float y1 = y * cosf(origin_tilt) + z * sinf(origin_tilt), z1 = z * cosf(origin_tilt) - y * sinf(origin_tilt);
 	float x2 = x * cosf(origin_pan) + z1 * sinf(origin_pan), z2 = z1 * cosf(origin_pan) - x * sinf(origin_pan);
@@ -145,7 +139,7 @@ int dranetia_imextk_extract_metadata_from_H264(const unsigned char *nal, int nal
 	char *layout_buffer, int layout_buffer_length, int *layout_length,
 	char *osd_buffer, int osd_buffer_length, int *osd_length)
 {
-	NOT_NULL(nal && layout_length && osd_length && nal_length > 0);
+	NOT_NULL(nal && nal_length > 0);
 	*layout_length = *osd_length = 0;
 	int start = nal_length > 3 && !nal[0] && !nal[1] ? (nal[2] == 1 ? 3 : !nal[2] && nal[3] == 1 ? 4 : 0) : 0;
 	if (start >= nal_length || (nal[start] & 0x1f) != 6)
@@ -157,7 +151,7 @@ int dranetia_imextk_extract_metadata_from_H264(const unsigned char *nal, int nal
 	while (i < nal_length && !(i == nal_length - 1 && nal[i] == 0x80)) {
 		int type = sei_value(nal, nal_length, &i), size = sei_value(nal, nal_length, &i);
 		if (type < 0 || size < 0 || size > nal_length - i || (type == 5 && size < 16))
-			return FAIL(ERR_INVALID_ARGS, "an SEI message runs past the end of the NAL unit");
+			return FAIL(ERR_INVALID_ARGS, "SEI message past the end");
 		if (type == 5 && found < 2) {
 			data[found] = nal + i + 16;
 			lengths[found++] = size - 16;
@@ -167,9 +161,7 @@ int dranetia_imextk_extract_metadata_from_H264(const unsigned char *nal, int nal
 	*layout_length = lengths[0];
 	*osd_length = lengths[1];
 	if (lengths[0] > layout_buffer_length || lengths[1] > osd_buffer_length)
-		return FAIL(ERR_BUFFER_TOO_SHORT, "a metadata buffer is too short for its data");
-	if ((lengths[0] && !layout_buffer) || (lengths[1] && !osd_buffer))
-		return FAIL(ERR_INVALID_ARGS, "null metadata buffer");
+		return FAIL(ERR_BUFFER_TOO_SHORT, "metadata buffer too short");
 	memcpy(layout_buffer, data[0], lengths[0]);
 	memcpy(osd_buffer, data[1], lengths[1]);
 	return NO_ERROR;
@@ -178,31 +170,15 @@ int dranetia_imextk_extract_metadata_from_H264(const unsigned char *nal, int nal
 /* a layout description: key=value words, angles in degrees; a missing key takes the full sphere */
 static int parse_layout(const char *text, layout *bounds)
 {
-	char word[64];
+	static const char *keys[] = { "pan", "tilt", "width", "height", "corridor" };
+	float values[] = { 0, 0, 360, 180, 0 }, value;
+	char key[16];
 	int n, words = 0;
-	*bounds = (layout){ 0, 0, 360, 180, 0 };
-	while (text && sscanf(text, " %63s%n", word, &n) == 1) {
-		char *value = strchr(word, '=');
-		text += n;
-		words++;
-		if (!value)
-			continue;
-		*value++ = 0;
-		if (!strcmp(word, "pan"))
-			bounds->pan = strtof(value, NULL);
-		else if (!strcmp(word, "tilt"))
-			bounds->tilt = strtof(value, NULL);
-		else if (!strcmp(word, "width"))
-			bounds->width = strtof(value, NULL);
-		else if (!strcmp(word, "height"))
-			bounds->height = strtof(value, NULL);
-		else if (!strcmp(word, "corridor"))
-			bounds->corridor = atoi(value) != 0;
-	}
-	bounds->pan *= DEG;
-	bounds->tilt *= DEG;
-	bounds->width *= DEG;
-	bounds->height *= DEG;
+	for (; text && sscanf(text, " %15[^= ]=%f%n", key, &value, &n) == 2; text += n, words++)
+		for (int k = 0; k < 5; k++)
+			if (!strcmp(key, keys[k]))
+				values[k] = value;
+	*bounds = (layout){ values[0] * DEG, values[1] * DEG, values[2] * DEG, values[3] * DEG, values[4] != 0 };
 	return words > 0 && bounds->width > 0 && bounds->height > 0;
 }
 
@@ -221,7 +197,7 @@ static int set_layout(int s, const char *call, const char *text, unsigned width,
 		free(streams[s].buffers[i]);
 		streams[s].held[i] = 0;
 		if (!(streams[s].buffers[i] = calloc(size, 1)))
-			return fail(ERR_MEM_ALLOC, call, "no memory for the frame buffers");
+			return fail(ERR_MEM_ALLOC, call, "no memory");
 	}
 	streams[s].bounds = bounds;
 	streams[s].width = width;
@@ -244,9 +220,8 @@ int dranetia_imextk_gl_create_video_stream(int c, int *s, const char *text,
 {
 	int i, result;
 	FIND(contexts, c);
-	NOT_NULL(s);
 	if (num_buffers < 1 || num_buffers > MAX_BUFFERS)
-		return FAIL(ERR_INVALID_ARGS, "frame buffer count out of range");
+		return FAIL(ERR_INVALID_ARGS, "buffer count out of range");
 	NEW(streams, i);
 	memset(&streams[i], 0, sizeof streams[i]);
 	streams[i].used = 1;
@@ -270,7 +245,6 @@ int dranetia_imextk_gl_update_stream_layout(int s, const char *text, unsigned wi
 int dranetia_imextk_gl_get_frame_buffer(int s, unsigned char **y, unsigned char **u, unsigned char **v)
 {
 	FIND(streams, s);
-	NOT_NULL(y && u && v);
 	size_t luma = (size_t)streams[s].width * streams[s].height;
 	size_t chroma = (size_t)((streams[s].width + 1) / 2) * ((streams[s].height + 1) / 2);
 	for (int i = 0; i < streams[s].num_buffers; i++) {
@@ -296,7 +270,7 @@ int dranetia_imextk_gl_release_frame_buffer(int s, unsigned char *buffer, int do
 			return NO_ERROR;
 		}
 	}
-	return FAIL(ERR_INVALID_ARGS, "not a frame buffer that this stream handed out");
+	return FAIL(ERR_INVALID_ARGS, "not a buffer handed out");
 }
 
 /* a view's horizontal and vertical fields of view */
@@ -321,7 +295,6 @@ int dranetia_imextk_gl_create_view_generator(int c, int type, int *v)
 {
 	int i;
 	FIND(contexts, c);
-	NOT_NULL(v);
 	if (type < 0 || type > 2)
 		return FAIL(ERR_INVALID_ARGS, "view type out of range");
 	NEW(views, i);
@@ -345,7 +318,6 @@ int dranetia_imextk_gl_delete_view_generator(int v)
 int dranetia_imextk_view_to_spherical(int v, int x, int y, float *pan, float *tilt)
 {
 	FIND(views, v);
-	NOT_NULL(pan && tilt);
 	if (x < 0 || y < 0 || x >= views[v].width || y >= views[v].height)
 		return FAIL(ERR_OUT_OF_BOUNDS_ARGS, "pixel outside the view");
 	*pan = views[v].pan + ((x + 0.5f) / views[v].width - 0.5f) * hfov(v);
@@ -356,7 +328,6 @@ int dranetia_imextk_view_to_spherical(int v, int x, int y, float *pan, float *ti
 int dranetia_imextk_spherical_to_view(int v, float pan, float tilt, int *x, int *y)
 {
 	FIND(views, v);
-	NOT_NULL(x && y);
 	float fx = (wrap(pan - views[v].pan) / hfov(v) + 0.5f) * views[v].width;
 	float fy = (0.5f - (tilt - views[v].tilt) / vfov(v)) * views[v].height;
 	if (!(fx >= 0 && fy >= 0 && fx < views[v].width && fy < views[v].height))
@@ -377,7 +348,7 @@ int dranetia_imextk_set_view_angle(int v, float pan, float tilt)
 	float dpan = wrap(pan - b.pan), dtilt = tilt - b.tilt;
 	if (views[v].mode != LIMIT_NONE && (fabsf(dpan) > pan_room || fabsf(dtilt) > tilt_room)) {
 		if (!views[v].auto_pan_tilt)
-			return FAIL(ERR_OUT_OF_BOUNDS_ARGS, "view angle past the data bounds");
+			return FAIL(ERR_OUT_OF_BOUNDS_ARGS, "angle past the data bounds");
 		pan = b.pan + fmaxf(-pan_room, fminf(dpan, pan_room));
 		tilt = b.tilt + fmaxf(-tilt_room, fminf(dtilt, tilt_room));
 	}
@@ -389,7 +360,6 @@ int dranetia_imextk_set_view_angle(int v, float pan, float tilt)
 int dranetia_imextk_get_view_angle(int v, float *pan, float *tilt)
 {
 	FIND(views, v);
-	NOT_NULL(pan && tilt);
 	*pan = views[v].pan;
 	*tilt = views[v].tilt;
 	return NO_ERROR;
@@ -410,7 +380,6 @@ int dranetia_imextk_set_ptz_limit_options(int v, int mode, int auto_zoom_in, int
 int dranetia_imextk_get_ptz_limit_options(int v, int *mode, int *auto_zoom_in, int *auto_zoom_out, int *auto_pan_tilt)
 {
 	FIND(views, v);
-	NOT_NULL(mode && auto_zoom_in && auto_zoom_out && auto_pan_tilt);
 	*mode = views[v].mode;
 	*auto_zoom_in = views[v].auto_zoom_in;
 	*auto_zoom_out = views[v].auto_zoom_out;
@@ -430,7 +399,6 @@ int dranetia_imextk_set_zoom(int v, float zoom)
 int dranetia_imextk_get_zoom(int v, float *zoom)
 {
 	FIND(views, v);
-	NOT_NULL(zoom);
 	*zoom = views[v].zoom;
 	return NO_ERROR;
 }
@@ -443,7 +411,7 @@ int dranetia_imextk_gl_resize_view(int v, int width, int height)
 		return FAIL(ERR_INVALID_ARGS, "view size out of range");
 	unsigned char *overlay = calloc((size_t)width * height, 4);
 	if (!overlay)
-		return FAIL(ERR_MEM_ALLOC, "no memory for the overlay");
+		return FAIL(ERR_MEM_ALLOC, "no memory");
 	free(views[v].overlay);
 	views[v].overlay = overlay;
 	views[v].width = width;
@@ -454,7 +422,6 @@ int dranetia_imextk_gl_resize_view(int v, int width, int height)
 int dranetia_imextk_get_view_size(int v, int *width, int *height)
 {
 	FIND(views, v);
-	NOT_NULL(width && height);
 	*width = views[v].width;
 	*height = views[v].height;
 	return NO_ERROR;
@@ -479,7 +446,6 @@ int dranetia_imextk_set_letterboxing_color(int v, unsigned char red, unsigned ch
 int dranetia_imextk_get_letterboxing_color(int v, unsigned char *red, unsigned char *green, unsigned char *blue)
 {
 	FIND(views, v);
-	NOT_NULL(red && green && blue);
 	*blue = views[v].letterboxing[0];
 	*green = views[v].letterboxing[1];
 	*red = views[v].letterboxing[2];
@@ -521,7 +487,7 @@ int dranetia_imextk_gl_render_to_buffer(int v, unsigned char *buffer, int row_st
 {
 	FIND(views, v);
 	if (!buffer || row_stride < views[v].width * 4)
-		return FAIL(ERR_INVALID_ARGS, "null buffer or row stride under width x 4");
+		return FAIL(ERR_INVALID_ARGS, "null buffer or short row stride");
 	int s = first_stream(views[v].c);
 	for (int y = 0; y < views[v].height; y++) {
 		for (int x = 0; x < views[v].width; x++) {

@@ -1,7 +1,5 @@
-/* Plain stand-in for Windows' gdi32.dll, opengl32.dll and glew32.dll, built as one library that the
- * three names link to, so that they share one state. Not Windows nor a graphics driver: it keeps which
- * device contexts have a pixel format and which OpenGL context handles are live and current, and
- * draws nothing. It exports only what src/Wgl.cs calls (see README.md). */
+/* Plain stand-in for Windows' gdi32.dll, opengl32.dll and glew32.dll, one library under the three
+ * names (see README.md): only what src/Wgl.cs calls, keeping handles and drawing nothing. */
 #include <errno.h>
 #include <stdint.h>
 #include <string.h>
@@ -9,7 +7,7 @@
 #define PFD_SUPPORT_OPENGL 0x20
 #define MAX_HANDLES 16
 
-/* the head of PIXELFORMATDESCRIPTOR, which is 40 bytes in all */
+/* the head of the 40-byte PIXELFORMATDESCRIPTOR */
 typedef struct { unsigned short n_size, n_version; unsigned int dw_flags; } pixel_format_descriptor;
 
 static void *formatted[MAX_HANDLES]; /* the device contexts that have a pixel format */
@@ -47,7 +45,7 @@ int SetPixelFormat(void *hdc, int format, const pixel_format_descriptor *pfd)
 			return 1;
 		}
 	}
-	errno = hdc && format == 1 ? ENOMEM : EINVAL;
+	errno = EINVAL;
 	return 0;
 }
 

@@ -4,24 +4,22 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using Xunit;
+using static ImExTkDotNet.Result;
 
 namespace ImExTkDotNet.Tests
 {
 	public class H264UserDataTests
 	{
-		// An SEI NAL unit with a start code, one user_data_unregistered message a text, and its trailing bits.
+		// An SEI NAL unit with a start code: a user_data_unregistered message a text, then its trailing bits.
 		static byte[] Sei(params string[] texts)
 		{
 			var nal = new List<byte> { 0, 0, 0, 1, 6 };
 			foreach (var text in texts) {
 				nal.Add(5);
-				int size = 16 + Encoding.UTF8.GetByteCount(text);
-				for (; size >= 255; size -= 255) {
-					nal.Add(255);
-				}
-				nal.Add((byte)size);
-				nal.AddRange(Enumerable.Range(1, 16).Select(i => (byte)i));
-				nal.AddRange(Encoding.UTF8.GetBytes(text));
+				nal.AddRange(Enumerable.Repeat((byte)255, (16 + text.Length) / 255));
+				nal.Add((byte)((16 + text.Length) % 255));
+				nal.AddRange(Enumerable.Repeat((byte)7, 16));
+				nal.AddRange(Encoding.ASCII.GetBytes(text));
 			}
 			nal.Add(0x80);
 			return nal.ToArray();
@@ -39,8 +37,8 @@ namespace ImExTkDotNet.Tests
 		[Fact]
 		public void ExtractsLongLayoutAndOsdData()
 		{
-			var layout = "pan=0 tilt=0 width=360 height=180 corridor=0 " + new string('x', 300);
-			Assert.Equal(Result.NO_ERROR, Extract(Sei(layout, "Lobby 12:00"), out string layoutData, out string osdData));
+			var layout = "width=360 " + new string('x', 300);
+			Assert.Equal(NO_ERROR, Extract(Sei(layout, "Lobby 12:00"), out string layoutData, out string osdData));
 			Assert.Equal(layout, layoutData);
 			Assert.Equal("Lobby 12:00", osdData);
 		}
@@ -48,10 +46,9 @@ namespace ImExTkDotNet.Tests
 		[Fact]
 		public void GivesNoDataOutsideSeiAndEmptyStringsOnFailure()
 		{
-			Assert.Equal(Result.NO_ERROR, Extract(new byte[] { 0, 0, 1, 0x65, 1, 2 }, out string layoutData, out string osdData));
+			Assert.Equal(NO_ERROR, Extract(new byte[] { 0, 0, 1, 0x65, 1, 2 }, out string layoutData, out string osdData));
 			Assert.Equal(("", ""), (layoutData, osdData));
-			var truncated = Sei("width=90").SkipLast(3).ToArray();
-			Assert.Equal(Result.ERR_INVALID_ARGS, Extract(truncated, out layoutData, out osdData));
+			Assert.Equal(ERR_INVALID_ARGS, Extract(Sei("width=90").SkipLast(3).ToArray(), out layoutData, out osdData));
 			Assert.Equal(("", ""), (layoutData, osdData));
 		}
 	}

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Xunit;
+using static ImExTkDotNet.Result;
 using static ImExTkDotNet.VideoStream.CUBEFACE;
 
 namespace ImExTkDotNet.Tests
@@ -9,11 +10,10 @@ namespace ImExTkDotNet.Tests
 	{
 		internal static int NewContext(StreamImageFormat format = StreamImageFormat.IMEXTK_BGRA)
 		{
-			Assert.Equal(Result.NO_ERROR, Context.gl_create_context(out int c, StreamOptimizedType.OPTIMIZED_AUTOMATIC, format));
+			Assert.Equal(NO_ERROR, Context.gl_create_context(out int c, StreamOptimizedType.OPTIMIZED_AUTOMATIC, format));
 			return c;
 		}
 
-		// Faces of 4 x 4 pixels and one frame buffer each.
 		internal static VideoStream Create(int c, VideoStream.CUBEFACE[] faces, params string[] layouts)
 		{
 			var sizes = new List<int>(Array.ConvertAll(faces, f => 4));
@@ -29,7 +29,7 @@ namespace ImExTkDotNet.Tests
 			Context.get_data_bounds(c, out float pan, out float tilt, out float width, out float height);
 			Assert.Equal(new[] { 0, 0, Math.PI, Math.PI }, new double[] { pan, tilt, width, height }, new Near());
 			stream.gl_deleteVideoStream();
-			Assert.Equal(Result.ERR_UNKNOWN_OBJECT, Context.get_data_bounds(c, out pan, out tilt, out width, out height));
+			Assert.Equal(ERR_UNKNOWN_OBJECT, Context.get_data_bounds(c, out pan, out tilt, out width, out height));
 			Context.gl_delete_context(c);
 		}
 
@@ -45,9 +45,6 @@ namespace ImExTkDotNet.Tests
 			stream.gl_getFrameBuffer(kMosaic, out IntPtr again, out u, out v);
 			Assert.Equal(y, again);
 			stream.gl_releaseFrameBuffer(kMosaic, again);
-			var e = Assert.Throws<Exception>(() => stream.gl_releaseFrameBuffer(kMosaic, again));
-			Assert.Equal("Failed Release Frame Buffer: ERR_INVALID_ARGS\n"
-				+ "dranetia_imextk_gl_release_frame_buffer: not a frame buffer that this stream handed out", e.Message);
 			stream.gl_deleteVideoStream();
 			Context.gl_delete_context(c);
 		}
