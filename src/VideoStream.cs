@@ -51,8 +51,13 @@ namespace ImExTkDotNet
 
         ~VideoStream()
         {
-            if (_videoStreamIds != null)
-                gl_deleteVideoStream();
+            if (_videoStreamIds != null) {
+                try {
+                    gl_deleteVideoStream();
+                } catch (Exception) {
+                    // No caller is here to receive it: thrown on the finalizer thread, it would end the process.
+                }
+            }
         }
 
 		int _contextId = kInvalidId;

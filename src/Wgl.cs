@@ -116,6 +116,7 @@ namespace ImExTkDotNet
 
 			var oldContext = IntPtr.Zero;
 			oldContext = wglCreateContext(forHDC);
+			wglMakeCurrent(forHDC, oldContext);
 
 			var glewInitResult = glewInit();
 			if (glewInitResult != 0) {

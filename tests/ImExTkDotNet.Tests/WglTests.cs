@@ -12,8 +12,7 @@ namespace ImExTkDotNet.Tests
 			var hdc = new IntPtr(0x1234);
 			var context = Wgl.createOpenGlContext(hdc);
 			Assert.NotEqual(IntPtr.Zero, context);
-			Wgl.wglMakeCurrent(hdc, context);
-			var shared = Wgl.createOpenGlContext(hdc, context);
+			var shared = Wgl.createOpenGlContext(new IntPtr(0x5678), context);
 			Assert.NotEqual(IntPtr.Zero, shared);
 			Assert.NotEqual(context, shared);
 			Assert.True(Wgl.SwapBuffers(hdc));
@@ -27,8 +26,6 @@ namespace ImExTkDotNet.Tests
 		{
 			var e = Assert.Throws<Win32Exception>(() => Wgl.createOpenGlContext(IntPtr.Zero));
 			Assert.Equal("ChoosePixelFormat failed", e.Message);
-			e = Assert.Throws<Win32Exception>(() => Wgl.createOpenGlContext(new IntPtr(0x5678), IntPtr.Zero));
-			Assert.Equal("glewInit failed: ", e.Message);
 		}
 	}
 }
