@@ -75,13 +75,13 @@ namespace ImExTkDotNet
 				_videoStreamIds = new List<int>();
 				_faces = new List<CUBEFACE>();
 				for (int i = 0; i < layoutDescription.Count; ++i) {
-					var VideoStreamPtr = kInvalidId;
-					var result = gl_create_video_stream(c, out VideoStreamPtr, layoutDescription[i],
+					var videoStreamId = kInvalidId;
+					var result = gl_create_video_stream(c, out videoStreamId, layoutDescription[i],
 						(uint)streamWidths[i], (uint)streamHeights[i], numFrameBuffers);
 					if (Result.NO_ERROR != result)
 						errorUtil("Failed Create Video Stream for face " + faces[i].ToString() + ": " + result.ToString());
 					_faces.Add(faces[i]); // Must have Face before VideoStreamID as it's used to index both arrays.
-					_videoStreamIds.Add(VideoStreamPtr);
+					_videoStreamIds.Add(videoStreamId);
 				}
 				return;
             }
