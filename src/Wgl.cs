@@ -114,8 +114,7 @@ namespace ImExTkDotNet
 				throw new Win32Exception(Marshal.GetLastWin32Error(), "SetPixelFormat failed");
 			}
 
-			var oldContext = IntPtr.Zero;
-			oldContext = wglCreateContext(forHDC);
+			var oldContext = wglCreateContext(forHDC);
 			wglMakeCurrent(forHDC, oldContext);
 
 			var glewInitResult = glewInit();
